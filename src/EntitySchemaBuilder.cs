@@ -158,7 +158,7 @@ public sealed class EntitySchemaBuilder
             {
                 // The discriminator is always protected, whatever the registry says or whether the
                 // parent is protected.
-                ctx.Add(prefix + "_t", FieldKind.Scalar, "string", isProtected: true);
+                ctx.Add(prefix + "_t", FieldKind.Scalar, "string", protectedMetadata: true);
             }
 
             // AllMemberMaps already carries the base class's members for a derived map.
@@ -210,7 +210,7 @@ public sealed class EntitySchemaBuilder
                     {
                         ctx.Warnings.Add(
                             $"Member '{map2.ClassType.Name}.{member.MemberName}': serializer lookup failed ({ex.GetType().Name}); treated as opaque leaf.");
-                        ctx.Add(prefix + elementName, FieldKind.Opaque, bsonType: null, isProtected: isId || parentProtected);
+                        ctx.Add(prefix + elementName, FieldKind.Opaque, bsonType: null, protectedMetadata: isId || parentProtected);
                         continue;
                     }
 
@@ -267,7 +267,7 @@ public sealed class EntitySchemaBuilder
                     // Recursive/too-deep nested entity ⇒ single opaque leaf.
                     ctx.Warnings.Add(
                         $"Member '{origin}' is recursive or too deep; collapsed to a single opaque leaf.");
-                    ctx.Add(path, FieldKind.Opaque, bsonType: "object", isProtected: isProtected);
+                    ctx.Add(path, FieldKind.Opaque, bsonType: "object", protectedMetadata: isProtected);
                     return;
                 }
 

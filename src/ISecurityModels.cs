@@ -5,15 +5,6 @@ using System.Threading.Tasks;
 
 namespace ObvaRen.Data.Authorization;
 
-/// <summary>Source of the current UTC time.</summary>
-public interface IClock
-{
-    /// <summary>
-    /// Expected to be in UTC, as the name says.
-    /// </summary>
-    DateTime UtcNow { get; }
-}
-
 /// <summary>Validated <c>FieldPath</c> and entity model.</summary>
 public interface IEntitySchema
 {

@@ -59,7 +59,7 @@ public sealed class MongoPolicyStore : IPolicyAdminStore, IPolicySnapshotLoader,
         if (entries.Count == 0) return;
         foreach (var e in entries)
             if (e == null || string.IsNullOrWhiteSpace(e.TenantId) || string.IsNullOrWhiteSpace(e.PolicyScope) ||
-                string.IsNullOrWhiteSpace(e.EntityKey) || (string.IsNullOrWhiteSpace(e.RoleKey) && e.Action != PolicyChangeLogActions.Note) ||
+                string.IsNullOrWhiteSpace(e.EntityKey) || (string.IsNullOrWhiteSpace(e.RoleKey) && e.Action != PolicyChangeLogEntry.NoteAction) ||
                 string.IsNullOrWhiteSpace(e.Action) || string.IsNullOrWhiteSpace(e.ChangedBy) || string.IsNullOrWhiteSpace(e.Reason) ||
                 e.ChangedAtUtc == default)
                 throw new ArgumentException("Every change log entry needs tenant, scope, entity, role (except a note), action, author, reason and time.", nameof(entries));
@@ -108,7 +108,7 @@ public sealed class MongoPolicyStore : IPolicyAdminStore, IPolicySnapshotLoader,
         var clauses = new BsonArray();
         if (!string.IsNullOrWhiteSpace(query.EntityKey)) filter["EntityKey"] = query.EntityKey;
         if (!string.IsNullOrWhiteSpace(query.RoleKey))
-            clauses.Add(new BsonDocument("$or", new BsonArray { new BsonDocument("RoleKey", query.RoleKey), new BsonDocument("Action", PolicyChangeLogActions.Note) }));
+            clauses.Add(new BsonDocument("$or", new BsonArray { new BsonDocument("RoleKey", query.RoleKey), new BsonDocument("Action", PolicyChangeLogEntry.NoteAction) }));
         if (!string.IsNullOrWhiteSpace(query.Search))
         {
             // The search text is trimmed and escaped, so it matches literally. With the "i" flag,

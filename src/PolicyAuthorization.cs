@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ObvaRen.Data.Shared;
 
 namespace ObvaRen.Data.Authorization
 {

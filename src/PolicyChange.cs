@@ -15,6 +15,15 @@ public sealed class ChangeAttribution
     public DateTime ChangedAtUtc { get; }
 }
 
+/// <summary>The <see cref="RuleConflict.Kind"/> values the store reports.</summary>
+public static class RuleConflictKinds
+{
+    public const string Identical = "Identical";
+    public const string ContentChanged = "ContentChanged";
+    public const string ContentConflict = "ContentConflict";
+    public const string DuplicateInInput = "DuplicateInInput";
+}
+
 /// <summary>A row that already exists under the same unique key.</summary>
 public sealed class RuleConflict
 {

@@ -16,7 +16,7 @@ namespace ObvaRen.Data.Authorization.Analysis
     public static class BulkPlanner
     {
         /// <summary>
-        /// Throws in <see cref="BulkPlanMode.AllOrNothing"/> on the first denial (with the full result list);
+        /// Throws in <see cref="BulkMode.AllOrNothing"/> on the first denial (with the full result list);
         /// returns the plan in permitted-only mode.
         /// </summary>
         public static BulkPlan Plan(ResolvedResource resource, IReadOnlyList<BulkItem> items, BulkPlannerOptions options = null)
@@ -58,7 +58,7 @@ namespace ObvaRen.Data.Authorization.Analysis
             var plan = new BulkPlan(options.Mode, results);
             // In all-or-nothing mode the exception reports the first denied item but still carries
             // the full result list.
-            if (options.Mode == BulkPlanMode.AllOrNothing && plan.HasDenials)
+            if (options.Mode == BulkMode.AllOrNothing && plan.HasDenials)
                 throw new BulkAuthorizationException(
                     plan.Denied[0].Code,
                     "Bulk item " + plan.Denied[0].Index + " denied: " + plan.Denied[0].Detail,

@@ -71,7 +71,7 @@ namespace ObvaRen.Data.Authorization.Analysis
     /// <summary>Options for planning a bulk write.</summary>
     public sealed class BulkPlannerOptions
     {
-        public BulkMode Mode { get; set; } = BulkMode.AllOrNone;
+        public BulkMode Mode { get; set; } = BulkMode.AllOrNothing;
         public FilterAnalyzerOptions Filter { get; set; }
         public UpdateAnalyzerOptions Update { get; set; }
         public ReplaceDiffOptions Replace { get; set; }
@@ -193,12 +193,12 @@ namespace ObvaRen.Data.Authorization.Analysis
 
             // With any denial, nothing is re-checked or written, and the code reported is the
             // first denied item's.
-            if (Mode == BulkMode.AllOrNone && HasDenials)
+            if (Mode == BulkMode.AllOrNothing && HasDenials)
                 throw new BulkAuthorizationException(Denied[0].Code,
                     "Bulk request contains denied items.", null, Items);
 
             // Execution-time re-check for items that carry a row filter.
-            if (Mode == BulkMode.AllOrNone)
+            if (Mode == BulkMode.AllOrNothing)
             {
                 // Each re-check is a separate count with a limit of one, so a row can still change
                 // between this check and the write; the count test after the write covers that
@@ -291,7 +291,7 @@ namespace ObvaRen.Data.Authorization.Analysis
                     bool executed = result.MatchedCount + result.DeletedCount
                         + result.InsertedCount + result.Upserts.Count > 0;
                     outcomes.Add(new BulkItemOutcome(item.Index,
-                        executed ? BulkOutcome.Executed : BulkOutcome.NotMatched, DenyCode.None));
+                        executed ? BulkOutcome.Executed : BulkOutcome.NoMatch, DenyCode.None));
                 }
                 return new BulkExecutionReport(outcomes, matched, modified, deleted, inserted, upserted);
             }

@@ -274,7 +274,7 @@ public sealed class PipelineRewriter
         if (computedScope is not null)
             single = single.Where(x => !computedScope.IsComputed(x.Path));
 
-        return [.. single.Evaluate(resource.Fields).Denials];
+        return [.. single.Evaluate(resource.Fields, schema).Denials];
     }
 
     private static void AddExpression(BsonValue expr, FieldTouchSet touches, string source)

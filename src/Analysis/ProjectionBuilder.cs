@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using MongoDB.Bson;
-using ObvaRen.Data.Authorization.Caching;
 
 namespace ObvaRen.Data.Authorization.Analysis
 {

@@ -552,3 +552,57 @@ public static class UpdateAnalyzer
 			ctx.Raw.Add(path, DataAction.Create, TouchScope.Subtree, stage);
 	}
 }
+
+/// <summary>Options for <see cref="UpdateAnalyzer"/>.</summary>
+public sealed class UpdateAnalyzerOptions
+{
+	/// <summary>Allows an aggregation pipeline as the update.</summary>
+	public bool AllowPipelineUpdates { get; set; }
+
+	/// <summary>The update may insert, so written fields are also Creates.</summary>
+	public bool IsUpsert { get; set; }
+
+	/// <summary>Counts $min, $max, $pullAll and $addToSet as reads of the current value.</summary>
+	public bool TreatConditionalOperatorsAsReads { get; set; } = true;
+}
+
+/// <summary>One operator applied to one path.</summary>
+public sealed class UpdateOperation
+{
+	public UpdateOperation(string op, string rawPath, FieldPath path)
+	{
+		Operator = op;
+		RawPath = rawPath;
+		Path = path;
+	}
+
+	public string Operator { get; }
+	public string RawPath { get; }
+	public FieldPath Path { get; }
+}
+
+/// <summary>The result of analyzing an update.</summary>
+public sealed class UpdateAnalysis
+{
+	public UpdateAnalysis(bool isPipeline, IReadOnlyList<UpdateOperation> operations,
+		FieldTouchSet raw, FieldTouchSet expanded)
+	{
+		IsPipeline = isPipeline;
+		Operations = operations;
+		RawTouches = raw;
+		Touches = expanded;
+	}
+
+	public bool IsPipeline { get; }
+	public IReadOnlyList<UpdateOperation> Operations { get; }
+
+	/// <summary>The touches as written, before schema expansion.</summary>
+	public FieldTouchSet RawTouches { get; }
+
+	/// <summary>The touches expanded onto the schema's fields.</summary>
+	public FieldTouchSet Touches { get; }
+
+	/// <summary>Assert every touched field is granted for its action (the update's write path).</summary>
+	public void RequireAuthorized(IFieldAuthorizer authorizer, string resourceKey) =>
+		Touches.Require(authorizer, null, resourceKey);
+}

@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Text;
 using ObvaRen.Data.Authorization.Analysis;
-using ObvaRen.Data.Authorization.Analysis.Predicates;
 
 namespace ObvaRen.Data.Authorization.Gateway;
 

@@ -2,7 +2,6 @@ using System;
 using MongoDB.Bson;
 using ObvaRen.Data.Authorization.Acl;
 using ObvaRen.Data.Authorization.Analysis;
-using ObvaRen.Data.Authorization.Policy;
 
 namespace ObvaRen.Data.Authorization.Gateway
 {

@@ -1,4 +1,3 @@
-using ObvaRen.Data.Authorization.Policies;
 
 namespace ObvaRen.Data.Authorization.Gateway.Control;
 

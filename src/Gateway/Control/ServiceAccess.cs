@@ -1,5 +1,3 @@
-using ObvaRen.Data.Authorization.Configuration;
-using ObvaRen.Data.Authorization.Logging;
 
 namespace ObvaRen.Data.Authorization.Gateway.Control
 {
