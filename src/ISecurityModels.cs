@@ -93,7 +93,7 @@ public enum DenyCode
 }
 
 /// <summary>Data actions answered by the policy and ACL layers.</summary>
-public enum DataAction { Read, Create, Update, Delete, Restore }
+public enum DataAction { Read, Create, Update, Delete, Restore, Project }
 
 /// <summary>Which layer produced the outcome.</summary>
 public enum PolicyLayer

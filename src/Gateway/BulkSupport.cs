@@ -78,7 +78,7 @@ namespace ObvaRen.Data.Authorization.Gateway
                 case ReplaceOneModel<T> m:
                     RejectOptions(m.Collation, m.Hint);
                     RejectUpsert(m.IsUpsert);
-                    return BulkItem.ReplaceOne(CAnalysisCompat.RenderFilter(m.Filter, serializer), WriteSupport.ToBson(m.Replacement));
+                    return BulkItem.ReplaceOne(CAnalysisCompat.RenderFilter(m.Filter, serializer), WriteSupport.ToBson(m.Replacement), null);
                 case DeleteOneModel<T> m:
                     RejectOptions(m.Collation, m.Hint);
                     return BulkItem.DeleteOne(CAnalysisCompat.RenderFilter(m.Filter, serializer));

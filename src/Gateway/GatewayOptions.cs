@@ -76,6 +76,30 @@ namespace ObvaRen.Data.Authorization.Gateway
     }
 
     /// <summary>
+    /// A named capability a service user may enter: the tenants it may act in and, per entity, the
+    /// actions it grants and the waivers it carries.
+    /// </summary>
+    public sealed class DataCapability
+    {
+        public string Name { get; set; }
+        public string Purpose { get; set; }
+        /// <summary>Null means the actor's own tenant only.</summary>
+        public IList<string> AllowedTenants { get; set; }
+        public IList<string> AllowedServiceUsers { get; set; } = new List<string>();
+        public IList<CapabilityGrant> Grants { get; set; } = new List<CapabilityGrant>();
+    }
+
+    /// <summary>One entity's actions and waivers within a <see cref="DataCapability"/>.</summary>
+    public sealed class CapabilityGrant
+    {
+        public string EntityKey { get; set; }
+        public IList<DataAction> Actions { get; set; } = new List<DataAction>();
+        public bool WaiveRowAcl { get; set; }
+        public bool WaiveFieldPolicy { get; set; }
+        public bool AllowAclMaintenance { get; set; }
+    }
+
+    /// <summary>
     /// Per-operation attestation that the caller holds a privileged internal
     /// capability for a named purpose.
     /// </summary>

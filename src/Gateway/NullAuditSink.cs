@@ -1,5 +1,21 @@
 namespace ObvaRen.Data.Authorization.Gateway
 {
+    /// <summary>One recorded outcome of a gated call.</summary>
+    public sealed class DataAccessAuditEntry
+    {
+        public System.DateTime AtUtc { get; set; }
+        public string UserId { get; set; }
+        public string TenantId { get; set; }
+        public string Resource { get; set; }
+        public string OperationKind { get; set; }
+        public DataAction Action { get; set; }
+        /// <summary>"Allowed", "Denied:" plus the code, or "Failed".</summary>
+        public string Outcome { get; set; }
+        public string CapabilityName { get; set; }
+        public string Purpose { get; set; }
+        public System.Collections.Generic.IReadOnlyList<string> Fields { get; set; }
+    }
+
     /// <summary>
     /// An <see cref="IDataAccessAuditSink"/> that discards every entry.
     /// </summary>

@@ -87,10 +87,10 @@ internal static class ReadFind
     /// Counts through a BsonDocument view whatever T is, so only the filter matters. Example: 137
     /// matches give 137 regardless of skip or limit.
     /// </summary>
-    public static Task<long> CountAsync(OperationContext ctx, BsonDocument filter, CancellationToken ct)
+    public static Task<long> CountAsync(OperationContext ctx, BsonDocument filter, CancellationToken ct, long? limit = null)
         => ctx.Collection<BsonDocument>().CountDocumentsAsync(
             new BsonDocumentFilterDefinition<BsonDocument>(filter),
-            new CountOptions { Collation = Collation.Simple },
+            new CountOptions { Collation = Collation.Simple, Limit = limit },
             ct);
 
     public static Task<List<TOut>> RunAsync<T, TOut>(

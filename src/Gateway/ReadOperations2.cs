@@ -7,6 +7,7 @@ using MongoDB.Bson;
 using MongoDB.Bson.Serialization;
 using MongoDB.Driver;
 using ObvaRen.Data.Authorization.Analysis;
+using ObvaRen.Data.Authorization.Gateway.Control;
 using ObvaRen.Data.Authorization.Compat;
 
 namespace ObvaRen.Data.Authorization.Gateway;
@@ -294,7 +295,7 @@ public sealed class FindOneBsonOperation : DataAccessOperation<BsonDocument?>
 /// A page of a typed find together with the total count of rows matching the same authorized filter.
 /// The count runs under the Simple collation; with skipTotal it is left at zero.
 /// </summary>
-public sealed class PagedFindOperation<T, TProjection> : DataAccessOperation<PagedResult<TProjection>>
+public sealed class PagedFindOperation<T, TProjection> : DataAccessOperation<ControlPage<TProjection>>
 {
     private readonly ResourceRef _resource;
     private readonly BsonDocument _filter;
@@ -330,7 +331,7 @@ public sealed class PagedFindOperation<T, TProjection> : DataAccessOperation<Pag
     /// No ordering field is passed, so ReadPaged takes its plain find-plus-count path; skipTotal
     /// only suppresses the count.
     /// </summary>
-    internal override Task<PagedResult<TProjection>> ExecuteAsync(OperationContext context, CancellationToken cancellationToken)
+    internal override Task<ControlPage<TProjection>> ExecuteAsync(OperationContext context, CancellationToken cancellationToken)
         => ReadPaged.RunAsync<T, TProjection>(context, _filter, _shape, null, null, null, _skipTotal, cancellationToken);
 }
 
@@ -338,7 +339,7 @@ public sealed class PagedFindOperation<T, TProjection> : DataAccessOperation<Pag
 /// Paging that ranks rows by the position of a field's value in a given list of values, with the total
 /// computed over the filtered result set.
 /// </summary>
-public sealed class OrderedValuesFindOperation<T, TProjection> : DataAccessOperation<PagedResult<TProjection>>
+public sealed class OrderedValuesFindOperation<T, TProjection> : DataAccessOperation<ControlPage<TProjection>>
 {
     private readonly ResourceRef _resource;
     private readonly BsonDocument _filter;
@@ -380,7 +381,7 @@ public sealed class OrderedValuesFindOperation<T, TProjection> : DataAccessOpera
     /// <summary>
     /// The total is always counted here; there is no skipTotal option on ordered-values paging.
     /// </summary>
-    internal override Task<PagedResult<TProjection>> ExecuteAsync(OperationContext context, CancellationToken cancellationToken)
+    internal override Task<ControlPage<TProjection>> ExecuteAsync(OperationContext context, CancellationToken cancellationToken)
         => ReadPaged.RunAsync<T, TProjection>(context, _filter, _shape, _orderByField, _orderedValues, _ascending, false, cancellationToken);
 }
 
@@ -388,7 +389,7 @@ public sealed class OrderedValuesFindOperation<T, TProjection> : DataAccessOpera
 /// BSON counterpart of <see cref="OrderedValuesFindOperation{T,TProjection}"/> over a runtime collection
 /// name.
 /// </summary>
-public sealed class OrderedValuesFindOperation : DataAccessOperation<PagedResult<BsonDocument>>
+public sealed class OrderedValuesFindOperation : DataAccessOperation<ControlPage<BsonDocument>>
 {
     private readonly ResourceRef _resource;
     private readonly BsonDocument _filter;
@@ -424,6 +425,96 @@ public sealed class OrderedValuesFindOperation : DataAccessOperation<PagedResult
 
     public override DataAction Action => DataAction.Read;
 
-    internal override Task<PagedResult<BsonDocument>> ExecuteAsync(OperationContext context, CancellationToken cancellationToken)
+    internal override Task<ControlPage<BsonDocument>> ExecuteAsync(OperationContext context, CancellationToken cancellationToken)
         => ReadPaged.RunAsync<BsonDocument, BsonDocument>(context, _filter, _shape, _orderByField, _orderedValues, _ascending, false, cancellationToken);
+}
+
+/// <summary>
+/// Counts the rows a find with the same filter would return, under the same row-ACL, soft-delete and
+/// readable-filter rules, optionally capped at a limit.
+/// </summary>
+public sealed class CountOperation<T> : DataAccessOperation<long>
+{
+    private readonly ResourceRef _resource;
+    private readonly BsonDocument _filter;
+    private readonly SoftDeleteMode _softDelete;
+    private readonly long? _limit;
+
+    public override string Kind => "CountOperation";
+
+    public CountOperation(FilterDefinition<T>? filter = null, SoftDeleteMode softDelete = SoftDeleteMode.Exclude, long? limit = null, ResourceRef? resource = null)
+    {
+        _filter = ReadExec.RenderFilter(filter);
+        _softDelete = softDelete;
+        _limit = limit;
+        _resource = ReadExec.DefaultResource<T>(resource);
+    }
+
+    public override ResourceRef Resource => _resource;
+
+    public override DataAction Action => DataAction.Read;
+
+    internal override Task<long> ExecuteAsync(OperationContext context, CancellationToken cancellationToken)
+    {
+        var filter = ReadRun.Begin(context, cancellationToken).Compose(_filter, _softDelete);
+        return ReadFind.CountAsync(context, filter, cancellationToken, _limit > 0 ? _limit : null);
+    }
+}
+
+/// <summary>
+/// Whether at least <c>expectedCount</c> rows (one by default) match, under the rules of a count.
+/// </summary>
+public sealed class ExistsOperation<T> : DataAccessOperation<bool>
+{
+    private readonly CountOperation<T> _count;
+    private readonly long _expected;
+
+    public override string Kind => "ExistsOperation";
+
+    public ExistsOperation(FilterDefinition<T>? filter = null, SoftDeleteMode softDelete = SoftDeleteMode.Exclude, long? expectedCount = null, ResourceRef? resource = null)
+    {
+        _expected = expectedCount is > 0 ? expectedCount.Value : 1;
+        _count = new CountOperation<T>(filter, softDelete, _expected, resource);
+    }
+
+    public override ResourceRef Resource => _count.Resource;
+
+    public override DataAction Action => DataAction.Read;
+
+    internal override async Task<bool> ExecuteAsync(OperationContext context, CancellationToken cancellationToken)
+        => await _count.ExecuteAsync(context, cancellationToken).ConfigureAwait(false) >= _expected;
+}
+
+/// <summary>The distinct values of one readable field over the rows a find with the same filter would return.</summary>
+public sealed class DistinctOperation<T, TField> : DataAccessOperation<IReadOnlyList<TField>>
+{
+    private readonly ResourceRef _resource;
+    private readonly string _field;
+    private readonly BsonDocument _filter;
+    private readonly SoftDeleteMode _softDelete;
+
+    public override string Kind => "DistinctOperation";
+
+    public DistinctOperation(string field, FilterDefinition<T>? filter = null, SoftDeleteMode softDelete = SoftDeleteMode.Exclude, ResourceRef? resource = null)
+    {
+        _field = ReadExec.RequireName(field);
+        _filter = ReadExec.RenderFilter(filter);
+        _softDelete = softDelete;
+        _resource = ReadExec.DefaultResource<T>(resource);
+    }
+
+    public override ResourceRef Resource => _resource;
+
+    public override DataAction Action => DataAction.Read;
+
+    internal override async Task<IReadOnlyList<TField>> ExecuteAsync(OperationContext context, CancellationToken cancellationToken)
+    {
+        var run = ReadRun.Begin(context, cancellationToken);
+        run.RequireReadableField(_field, "distinct");
+        var filter = run.Compose(_filter, _softDelete);
+        var cursor = await context.Collection<BsonDocument>().DistinctAsync<TField>(
+            _field, new BsonDocumentFilterDefinition<BsonDocument>(filter),
+            new DistinctOptions { Collation = Collation.Simple }, cancellationToken).ConfigureAwait(false);
+        return await cursor.ToListAsync(cancellationToken).ConfigureAwait(false);
+    }
 }

@@ -7,6 +7,7 @@ using MongoDB.Bson;
 using MongoDB.Bson.Serialization;
 using MongoDB.Driver;
 using ObvaRen.Data.Authorization.Analysis;
+using ObvaRen.Data.Authorization.Gateway.Control;
 
 namespace ObvaRen.Data.Authorization.Gateway;
 
@@ -22,7 +23,7 @@ internal static class ReadPaged
     public const string OrderField = "__secOrd";
 
     /// <summary>Executes a paged find and its count, wrapping the rows and total.</summary>
-    public static async Task<PagedResult<TOut>> RunAsync<T, TOut>(
+    public static async Task<ControlPage<TOut>> RunAsync<T, TOut>(
         OperationContext ctx,
         BsonDocument callerFilter,
         ReadShape shape,
@@ -42,7 +43,7 @@ internal static class ReadPaged
             var total = skipTotal
                 ? 0L
                 : await ReadFind.CountAsync(ctx, plan.Filter, ct).ConfigureAwait(false);
-            return new PagedResult<TOut>(await ReadFind.FindAsync<T, TOut>(ctx, plan, ct).ConfigureAwait(false), total);
+            return new ControlPage<TOut>(await ReadFind.FindAsync<T, TOut>(ctx, plan, ct).ConfigureAwait(false), total);
         }
 
         // The ranking field must be readable under the run's authorization, so a denied field
@@ -112,7 +113,7 @@ internal static class ReadPaged
             ct).ConfigureAwait(false);
         var projected = await document.ToListAsync(ct).ConfigureAwait(false);
         // Each aggregated document is converted to TOut one by one.
-        return new PagedResult<TOut>(projected.Select(ReadExec.Convert<TOut>).ToList(), count);
+        return new ControlPage<TOut>(projected.Select(ReadExec.Convert<TOut>).ToList(), count);
     }
 
     /// <summary>Ascending when there is no sort or its first key is numeric 1; otherwise descending.</summary>

@@ -55,4 +55,17 @@ namespace ObvaRen.Data.Authorization.Gateway
         /// <summary>Other policy scopes the resource is shared with.</summary>
         public IList<string> SharedWith { get; set; } = new List<string>();
     }
+
+    /// <summary>One resource as the registry resolves it.</summary>
+    public sealed class RegisteredResource
+    {
+        public string EntityKey { get; set; }
+        public string PolicyScope { get; set; }
+        public string CollectionName { get; set; }
+        public System.Type ClrType { get; set; }
+        public string SoftDeleteField { get; set; }
+        public bool HasRowAcl { get; set; }
+        public bool IsControlResource { get; set; }
+        public IList<string> Aliases { get; set; } = new List<string>();
+    }
 }

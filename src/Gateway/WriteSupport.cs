@@ -440,14 +440,14 @@ internal static class WriteSupport
 
         // Values are taken from the context and clock, never from the entity, so whatever the
         // caller supplied for these elements is overwritten.
-        add(Acl.AclFields.TenantId, ctx.Resource.Key.TenantId);
-        add(Acl.AclFields.CreatedBy, ctx.Actor.UserId);
-        add(Acl.AclFields.CreateDate, now);
+        add(WriteFields.TenantId, ctx.Resource.Key.TenantId);
+        add(WriteFields.CreatedBy, ctx.Actor.UserId);
+        add(WriteFields.CreateDate, now);
 
         if (includeLastUpdate)
         {
-            add(Acl.AclFields.LastUpdateDate, now);
-            add(Acl.AclFields.LastUpdatedBy, ctx.Actor.UserId);
+            add(WriteFields.LastUpdateDate, now);
+            add(WriteFields.LastUpdatedBy, ctx.Actor.UserId);
         }
 
         // A new record always starts as not deleted when soft delete is on.
@@ -703,14 +703,14 @@ internal static class WriteSupport
     {
         var extra = new List<KeyValuePair<string, BsonValue>>();
 
-        if (SchemaHas(ctx, AclFields.LastUpdateDate))
+        if (SchemaHas(ctx, WriteFields.LastUpdateDate))
         {
-            extra.Add(new(AclFields.LastUpdateDate, ToBsonValue(now)));
+            extra.Add(new(WriteFields.LastUpdateDate, ToBsonValue(now)));
         }
 
-        if (SchemaHas(ctx, AclFields.LastUpdatedBy))
+        if (SchemaHas(ctx, WriteFields.LastUpdatedBy))
         {
-            extra.Add(new(AclFields.LastUpdatedBy, ctx.Actor.UserId));
+            extra.Add(new(WriteFields.LastUpdatedBy, ctx.Actor.UserId));
         }
 
         if (extra.Count == 0)

@@ -73,7 +73,7 @@ public sealed class AclStampingService : IAclStampingService
             if (allowNoAcl) return entity;
             throw new DataAccessDeniedException(DenyCode.NoApplicablePolicy,
                 $"Entity type '{type.Name}' has no document ACL properties, so ordinary actors could never be granted access to its rows.",
-                entityName: type.Name);
+                resource: type.Name);
         }
         // A type with some but not all required ACL members is refused outright rather than partly
         // stamped.
@@ -81,7 +81,7 @@ public sealed class AclStampingService : IAclStampingService
         {
             throw new DataAccessDeniedException(DenyCode.NoApplicablePolicy,
                 $"Entity type '{type.Name}' cannot be stamped: {string.Join("; ", shape.Problems)}.",
-                entityName: type.Name);
+                resource: type.Name);
         }
 
         AclPermissionSettings settings = await _settings.GetAsync(tenantId, type.Name, ct).ConfigureAwait(false);
@@ -207,7 +207,7 @@ public sealed class AclStampingService : IAclStampingService
             // Unusable settings are refused as a typed denial rather than an ArgumentException.
             throw new DataAccessDeniedException(DenyCode.NoApplicablePolicy,
                 $"The default permission settings of '{type.Name}' are unusable ({exception.GetType().Name}: {exception.Message}).",
-                entityName: type.Name);
+                resource: type.Name);
         }
     }    
     private static BsonDocument IncomingAcl(object entity, AclEntityShape shape)

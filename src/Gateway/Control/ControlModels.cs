@@ -74,27 +74,6 @@ public static class CapabilityIssueCodes
     public const string MaxReadResultsInvalid = "MaxReadResultsInvalid";
 }
 
-/// <summary>
-/// How a declared control grant's tenant is determined. Strict and declarative by
-/// design: there is no fallback, so a misconfigured grant cannot silently broaden the
-/// tenants it reaches.
-/// </summary>
-public enum ControlTenantKind
-{
-    /// <summary>
-    /// Default value; a grant left Unspecified fails validation instead of falling back to another
-    /// kind.
-    /// </summary>
-    Unspecified,
-    Actor, // resolved per operation on the authenticated actor's tenant
-    Fixed, // pinned to one literal tenant id
-    /// <summary>
-    /// Crosses tenant boundaries, so results must be handled as an export, not as one tenant's
-    /// data.
-    /// </summary>
-    AnyRegistered, // any registered tenant; the result is a cross-tenant export
-}
-
 public interface IControlPlane
 {
     /// <summary>
