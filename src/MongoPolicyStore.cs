@@ -954,7 +954,7 @@ public sealed class MongoPolicyStore : IPolicyAdminStore, IPolicySnapshotLoader,
         foreach (var group in rules.Select((r, i) => new Candidate(i, r)).ToList().GroupBy(c => c.Key, StringComparer.Ordinal))
         {
             var list = group.ToList();
-            if (list.Count == 1) { candidates.Add(list[0]); continue; }
+            candidates.Add(list[0]);
             foreach (var extra in list.Skip(1))
                 conflicts.Add(new KeyValuePair<int, RuleConflict>(extra.Index,
                     new RuleConflict(group.Key, list[0].Hash, extra.Hash, RuleConflictKinds.DuplicateInInput)));

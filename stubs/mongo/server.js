@@ -256,9 +256,11 @@ function applyUpdate(docs, u, q, arrayFilters, o, inserting) {
   if (!Array.isArray(u)) {
     const { $setOnInsert, ...rest } = u;
     mod = inserting && $setOnInsert ? { ...rest, $set: { ...rest.$set, ...$setOnInsert } } : rest;
-    if (inserting && mod.$set && '_id' in mod.$set) { // an upsert may choose the new _id
+    if (mod.$set && '_id' in mod.$set) { // an upsert may choose the new _id; an update may only restate it
       const { _id, ...set } = mod.$set;
-      docs = docs.map(doc => ({ ...doc, _id }));
+      if (inserting) docs = docs.map(doc => ({ ...doc, _id }));
+      else if (docs.some(doc => canon(doc._id) !== canon(_id)))
+        throw new StubError(66, "Performing an update on the path '_id' would modify the immutable field '_id'");
       mod = { ...mod, $set: set };
       if (!Object.keys(set).length) delete mod.$set;
     }
