@@ -6,17 +6,16 @@ using ObvaRen.Data.Authorization.Analysis;
 namespace ObvaRen.Data.Authorization.Gateway
 {
     /// <summary>Shared soft-delete / restore execution. Soft delete is an UPDATE that sets the resource's soft-delete
-    /// field to <c>true</c>; restore sets it back to <c>false</c>. A resource without a soft-delete field is rejected.</summary>
+    /// field to <c>true</c>; restore sets it back to <c>false</c>. A resource without a soft-delete field uses
+    /// <see cref="WriteFields.DefaultSoftDeleteField"/>.</summary>
     internal static class SoftDeleteSupport
     {
         public static async Task<UpdateOutcome> RunAsync(OperationContext ctx, IClock clock, BsonDocument callerFilter, bool many, bool restore, CancellationToken ct)
         {
             DataAction action = restore ? DataAction.Restore : DataAction.Delete;
             ctx.Resource.RequireEntity(action);
-            // The null-forgiving operator does not stop a null from the helper, so the following
-            // check is what rejects resources without a soft-delete field.
-            string field = WriteSupport.SoftDeleteField(ctx)!;
-            if (field is null) { throw AnalysisDeny.Invalid("The resource has no soft-delete field.", Array.Empty<string>()); }
+            // A resource that declares no soft-delete field of its own uses the default one.
+            string field = WriteSupport.SoftDeleteField(ctx) ?? WriteFields.DefaultSoftDeleteField;
             // Checked before composing, so the caller cannot probe unreadable fields through which
             // rows get flipped.
             WriteSupport.RequireFilterReadable(ctx, callerFilter);

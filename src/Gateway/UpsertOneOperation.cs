@@ -107,7 +107,7 @@ namespace ObvaRen.Data.Authorization.Gateway
                 trusted[empty.Key] = empty.Value;
             }
 
-            foreach (var stamp in WriteSupport.TrustedInsertValues(ctx, clock.UtcNow))
+            foreach (var stamp in WriteSupport.TrustedInsertValues(ctx, clock.UtcNow, includeLastUpdate: false))
             {
                 trusted[stamp.Key] = WriteSupport.ToBsonValue(stamp.Value);
             }

@@ -254,6 +254,12 @@ function applyUpdate(docs, u, q, arrayFilters, o, inserting) {
   }
   let mod = u;
   if (!Array.isArray(u)) {
+    const seen = []; // two operators may not name the same path, or one inside the other
+    for (const p of Object.values(u).flatMap(spec => Object.keys(spec || {}))) {
+      const c = seen.find(x => x === p || x.startsWith(p + '.') || p.startsWith(x + '.'));
+      if (c !== undefined) throw new StubError(40, `Updating the path '${p}' would create a conflict at '${c}'`);
+      seen.push(p);
+    }
     const { $setOnInsert, ...rest } = u;
     mod = inserting && $setOnInsert ? { ...rest, $set: { ...rest.$set, ...$setOnInsert } } : rest;
     if (mod.$set && '_id' in mod.$set) { // an upsert may choose the new _id; an update may only restate it
