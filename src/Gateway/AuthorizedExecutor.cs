@@ -177,6 +177,8 @@ public sealed class AuthorizedExecutor : IDataAccessGateway
             trail.Resource);
         stampable.StampingService = _stamping;
       }
+      // Trusted timestamps come from the gateway's clock.
+      if (operation is WriteOperationBase<TResult> write) write.Clock = _clock;
 
       // --- 10. database, execution frame, operation -----------------------------
       var database = _databases.GetDatabase(tenant);
