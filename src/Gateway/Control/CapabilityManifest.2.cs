@@ -365,6 +365,7 @@ namespace ObvaRen.Data.Authorization.Gateway.Control
                 Purpose = ExpectString(obj, "purpose", path + ".purpose", issues, false),
                 Actions = ParseActions(obj, path + ".actions", issues),
                 AllowReplace = ExpectBool(obj, "allowReplace", path + ".allowReplace", issues),
+                AllowDelete = ExpectBool(obj, "allowDelete", path + ".allowDelete", issues),
                 IncludeSoftDeleted = ExpectBool(obj, "includeSoftDeleted", path + ".includeSoftDeleted", issues)
             };
             ExpectString(obj, "description", path + ".description", issues, optional: true);
@@ -421,6 +422,6 @@ namespace ObvaRen.Data.Authorization.Gateway.Control
         private static readonly string[] GrantProps =
             { "entityKey", "actions", "waiveRowAcl", "waiveFieldPolicy", "allowAclMaintenance" };
         private static readonly string[] ControlGrantProps =
-            { "name", "entityKey", "actions", "tenantMode", "fixedTenantId", "purpose", "description", "allowReplace", "includeSoftDeleted", "readFields", "maxReadResults" };
+            { "name", "entityKey", "actions", "tenantMode", "fixedTenantId", "purpose", "description", "allowReplace", "allowDelete", "includeSoftDeleted", "readFields", "maxReadResults" };
     }
 }
