@@ -135,7 +135,7 @@ namespace ObvaRen.Data.Authorization.Analysis
                 if (prefix.Length == 0 && name == "_id") continue;
                 var hasOld = stored.TryGetValue(name, out var oldValue);
                 var hasNew = replacement.TryGetValue(name, out var newValue);
-                if (hasOld && hasNew && ValuesEqual(oldValue, newValue)) continue;
+                if (ValuesEqual(oldValue, newValue)) continue;
                 // A default value where the row has none is what a model holds for a missing field.
                 if (!hasOld && isDefault(newValue)) continue;
 
