@@ -309,16 +309,6 @@ public class ManifestAclPipelineTests
         _ => throw new NotSupportedException(o.Name),
     });
 
-    /// <summary>Grants reading exactly the listed paths.</summary>
-    private sealed class FixedGrants(params string[] readable) : IFieldAuthorizer
-    {
-        public FieldDecisions Authorize(DataAction action, IEnumerable<FieldPath> paths) => new(
-            paths.Where(p => readable.Contains(p.Value)).ToList(),
-            paths.Distinct().Where(p => !readable.Contains(p.Value)).ToDictionary(p => p, _ => DenyCode.FieldNotPermitted));
-
-        public IReadOnlyCollection<FieldPath> GrantedLeafPaths(DataAction action) => readable.Select(FieldPath.Parse).ToList();
-    }
-
     private sealed class Resolver(params ResolvedResource[] resources) : IResourceResolver
     {
         public bool TryResolve(string collectionName, out ResolvedResource resource) =>
@@ -338,7 +328,7 @@ public class ManifestAclPipelineTests
     private static ResolvedResource Resource<T>(string collection, bool readable, params string[] fields) => new(
         new ResourceKey("t1", "billing", typeof(T).Name, collection),
         EntitySchemaBuilder.Default.Build<T>(),
-        new FixedGrants(fields),
+        new TestSchemas.Grants(fields.Select(f => "Read:" + f).ToArray()),
         _ => readable ? EntityDecision.Allow() : EntityDecision.Deny(DenyCode.ExplicitFalse),
         a => a == DataAction.Read ? new BsonDocument("IdsAllowedToRead", collection) : null);
 
