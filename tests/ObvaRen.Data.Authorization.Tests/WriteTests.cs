@@ -2,7 +2,6 @@ using MongoDB.Bson;
 using MongoDB.Driver;
 using ObvaRen.Data.Authorization.Analysis;
 using ObvaRen.Data.Authorization.Gateway;
-using ObvaRen.Data.Authorization.Gateway.Control;
 using ObvaRen.Data.Authorization.Tests.Support;
 using Xunit;
 
@@ -19,9 +18,11 @@ public class WriteTests
 
     /// <summary>A fixture granting everything but <paramref name="hidden"/>, with rows o1 (5) and o2 (7) the clerk may
     /// read, update and delete.</summary>
-    private static async Task<GatewayFixture> SeededAsync(params string[] hidden)
+    private static async Task<GatewayFixture> SeededAsync(params string[] hidden) => await SeededAsync(null, hidden);
+
+    private static async Task<GatewayFixture> SeededAsync(string? resourceManifestJson, params string[] hidden)
     {
-        var f = new GatewayFixture();
+        var f = new GatewayFixture(resourceManifestJson: resourceManifestJson);
         await f.GrantAsync(hidden);
         await f.Orders.InsertManyAsync(new[] { Row("o1", "first", 5), Row("o2", "second", 7) });
         return f;
@@ -45,15 +46,6 @@ public class WriteTests
 
     private static async Task<DenyCode> Denied<T>(GatewayFixture f, DataAccessOperation<T> op) =>
         (await Assert.ThrowsAsync<DataAccessDeniedException>(() => f.Gateway.ExecuteAuthorizedAsync(op))).Code;
-
-    /// <summary>A second runtime over the fixture's tenant, actor and settings, with its own client and manifest.</summary>
-    private static DataAccessRuntime RuntimeFor(GatewayFixture f, IMongoClient client, string manifestJson)
-    {
-        var resources = ResourceManifestLoader.Parse(manifestJson, name => Type.GetType(name)).CreateRegistry();
-        var capabilities = CapabilityManifest.Parse(GatewayFixture.EmptyCapabilities,
-            new CapabilityManifestOptions { Resources = resources });
-        return new DataAccessRuntime(client, GatewayFixture.DatabaseName, resources, capabilities, f.Actors, f.AclSettings);
-    }
 
     // ---- one test a job ----
 
@@ -356,10 +348,10 @@ public class WriteTests
     [Fact]
     public async Task SoftDeleteAndRestoreUseTheDefaultFieldWhenTheResourceDeclaresNone()
     {
-        var f = await SeededAsync();
         var manifest = GatewayFixture.ResourceManifestJson.Replace("\"softDeleteField\": \"IsMarkedToDelete\"", "\"softDeleteField\": null");
         Assert.NotEqual(GatewayFixture.ResourceManifestJson, manifest);
-        var gateway = RuntimeFor(f, GatewayFixture.Client, manifest).Gateway;
+        var f = await SeededAsync(manifest);
+        var gateway = f.Gateway;
 
         var deleted = await gateway.ExecuteAuthorizedAsync(new SoftDeleteOperation<SalesOrder>(Orders, Id("o1")));
         var again = await gateway.ExecuteAuthorizedAsync(new SoftDeleteOperation<SalesOrder>(Orders, Id("o1")));

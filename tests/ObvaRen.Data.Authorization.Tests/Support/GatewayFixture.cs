@@ -70,11 +70,11 @@ public sealed class GatewayFixture
 
     public const string EmptyCapabilities = """{ "manifestVersion": 1, "capabilities": [], "controlGrants": [] }""";
 
-    public GatewayFixture(string? capabilityManifestJson = null)
+    public GatewayFixture(string? capabilityManifestJson = null, string? resourceManifestJson = null)
     {
         Tenant = "t" + Guid.NewGuid().ToString("N")[..12];
         Actors.Actor = new ActorContext("u1", Tenant, new[] { Role });
-        Resources = ResourceManifestLoader.Parse(ResourceManifestJson, name => Type.GetType(name)).CreateRegistry();
+        Resources = ResourceManifestLoader.Parse(resourceManifestJson ?? ResourceManifestJson, name => Type.GetType(name)).CreateRegistry();
         var capabilities = CapabilityManifest.Parse(capabilityManifestJson ?? EmptyCapabilities,
             new CapabilityManifestOptions { Resources = Resources });
         Runtime = new DataAccessRuntime(Client, DatabaseName, Resources, capabilities, Actors, AclSettings,
