@@ -55,6 +55,9 @@ namespace ObvaRen.Data.Authorization.Gateway
                 if (element.Value is null || element.Value.IsBsonNull) continue;
                 if (element.Value.BsonType == BsonType.Undefined) continue;
                 if (AclFields.IsDiscardedField(element.Name)) continue;
+                // The soft-delete state is written only by the insert branch (not deleted) and by
+                // SoftDeleteOperation/RestoreOperation, as with protected metadata.
+                if (element.Name == WriteSupport.SoftDeleteField(ctx)) continue;
 
                 if (FieldPath.TryParse(element.Name, out var path)
                     && resource.Schema.TryResolve(path, out var node)
@@ -67,7 +70,7 @@ namespace ObvaRen.Data.Authorization.Gateway
                 set[element.Name] = element.Value;
             }
 
-            // This happens when every field was _id, null, discarded or protected. An update made
+            // This happens when every field was _id, null, discarded, soft-delete or protected. An update made
             // only of trusted stamps is refused.
             if (set.ElementCount == 0)
             {

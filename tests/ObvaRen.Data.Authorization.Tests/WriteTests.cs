@@ -330,6 +330,22 @@ public class WriteTests
     }
 
     [Fact]
+    public async Task UpsertOnAResourceWithItsOwnSoftDeleteFieldInsertsLiveRowsAndUpdatesLiveRows()
+    {
+        var f = await SeededAsync(GatewayFixture.ResourceManifestJson.Replace("IsMarkedToDelete", "Archived"));
+
+        await f.Gateway.ExecuteAuthorizedAsync(new UpsertOneOperation<SalesOrder>(Orders, new SalesOrder { Id = "n1", Title = "new" }));
+        var updated = await f.Gateway.ExecuteAuthorizedAsync(new UpsertManyOperation<SalesOrder>(Orders,
+            new[] { new SalesOrder { Id = "o1", Title = "changed", Amount = 5 } }));
+
+        Assert.Equal((1L, 1L, 0L), (updated.Matched, updated.Modified, updated.Upserted));
+        Assert.Equal(new[] { "n1=new", "o1=changed", "o2=second" }, await Titles(f));
+        var stored = await f.Database.GetCollection<BsonDocument>("orders").Find(new BsonDocument("_id", "n1")).SingleAsync();
+        Assert.False(stored["Archived"].AsBoolean);
+        Assert.False((await Stored(f, "o1")).Archived);
+    }
+
+    [Fact]
     public async Task UpsertOntoASoftDeletedIdIsAConflictNotAWrite()
     {
         var f = await SeededAsync();

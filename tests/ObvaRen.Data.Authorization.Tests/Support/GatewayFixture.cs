@@ -20,6 +20,7 @@ public sealed class SalesOrder
     public DateTime? LastUpdateDate { get; set; }
     public string? LastUpdatedBy { get; set; }
     public bool IsMarkedToDelete { get; set; }
+    public bool Archived { get; set; }
     public string[]? RolesAllowedToRead { get; set; }
     public string[]? IdsAllowedToRead { get; set; }
     public string[]? RolesAllowedToUpdate { get; set; }
@@ -95,7 +96,7 @@ public sealed class GatewayFixture
     public static readonly string[] AllFields =
     {
         "Title", "Amount", "Secret", "TenantId", "CreatedBy", "CreateDate", "LastUpdateDate", "LastUpdatedBy",
-        "IsMarkedToDelete", "RolesAllowedToRead", "IdsAllowedToRead", "RolesAllowedToUpdate",
+        "IsMarkedToDelete", "Archived", "RolesAllowedToRead", "IdsAllowedToRead", "RolesAllowedToUpdate",
         "IdsAllowedToUpdate", "RolesAllowedToDelete", "IdsAllowedToDelete",
     };
 
