@@ -6,9 +6,9 @@ namespace ObvaRen.Data.Authorization.Gateway;
 
 /// <summary>
 /// The running library, created once by the host with what is its own: the Mongo client and the
-/// tenant-to-database naming, the resource registry, the capability manifest, the actor provider and
-/// the ACL settings. It creates and joins the gateway, service access, the control plane and ACL
-/// maintenance; each tenant's policy is loaded from that tenant's database.
+/// tenant-to-database naming, the resource registry, the capability manifest, the actor provider,
+/// the ACL settings and the ACL stamping options. It creates and joins the gateway, service access,
+/// the control plane and ACL maintenance; each tenant's policy is loaded from that tenant's database.
 /// </summary>
 public sealed class DataAccessRuntime
 {
@@ -22,7 +22,8 @@ public sealed class DataAccessRuntime
         IPersonUserResolver? persons = null,
         IDataAccessAuditSink? audit = null,
         GatewayOptions? options = null,
-        IClock? clock = null)
+        IClock? clock = null,
+        AclStampingOptions? stamping = null)
     {
         if (capabilities == null) throw new ArgumentNullException(nameof(capabilities));
         options ??= new GatewayOptions();
@@ -30,9 +31,9 @@ public sealed class DataAccessRuntime
         audit ??= NullAuditSink.Instance;
         var databases = new MongoDatabaseResolver(client, databaseNameForTenant);
         var access = new ServiceAccess(new CapabilityRegistry(capabilities.Capabilities, resources), actors, audit, clock);
-        var snapshots = new CachingPolicySnapshotProvider(new TenantPolicyLoader(databases), options.ToPolicyCacheOptions(), clock);
+        var snapshots = new CachingPolicySnapshotProvider(new TenantPolicyLoader(databases, clock), options.ToPolicyCacheOptions(), clock);
         var gateway = new AuthorizedExecutor(actors, resources, snapshots, databases, access, audit,
-            new AclStampingService(aclSettings, persons, clock: clock), options, clock);
+            new AclStampingService(aclSettings, persons, stamping, clock), options, clock);
         Gateway = gateway;
         ServiceAccess = access;
         ControlPlane = new ControlPlane(databases, resources, capabilities.ControlGrants, audit, actors, clock);
@@ -48,12 +49,17 @@ public sealed class DataAccessRuntime
     private sealed class TenantPolicyLoader : IPolicySnapshotLoader
     {
         private readonly IDatabaseResolver _databases;
+        private readonly IClock _clock;
         private readonly ConcurrentDictionary<string, MongoPolicyStore> _stores = new(StringComparer.Ordinal);
 
-        public TenantPolicyLoader(IDatabaseResolver databases) => _databases = databases;
+        public TenantPolicyLoader(IDatabaseResolver databases, IClock clock)
+        {
+            _databases = databases;
+            _clock = clock;
+        }
 
         private MongoPolicyStore Store(string tenantId) =>
-            _stores.GetOrAdd(tenantId, t => new MongoPolicyStore(_databases.GetDatabase(t)));
+            _stores.GetOrAdd(tenantId, t => new MongoPolicyStore(_databases.GetDatabase(t), new MongoPolicyStoreOptions { Clock = _clock }));
 
         public Task<PolicyPointer> GetPointerAsync(string tenantId, string policyScope, CancellationToken ct = default) =>
             Store(tenantId).GetPointerAsync(tenantId, policyScope, ct);

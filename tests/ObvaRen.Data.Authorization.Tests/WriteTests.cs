@@ -2,6 +2,7 @@ using MongoDB.Bson;
 using MongoDB.Driver;
 using ObvaRen.Data.Authorization.Analysis;
 using ObvaRen.Data.Authorization.Gateway;
+using ObvaRen.Data.Authorization.Gateway.Control;
 using ObvaRen.Data.Authorization.Tests.Support;
 using Xunit;
 
@@ -64,6 +65,20 @@ public class WriteTests
         Assert.Equal(("new", f.Tenant, "u1", "u1", false), (s.Title, s.TenantId, s.CreatedBy, s.LastUpdatedBy, s.IsMarkedToDelete));
         Assert.Equal(new[] { Clerk, Clerk, new[] { "u1" } }, new[] { s.RolesAllowedToRead, s.RolesAllowedToUpdate, s.IdsAllowedToUpdate });
         Assert.True(s.CreateDate > before && s.LastUpdateDate == s.CreateDate);
+    }
+
+    [Fact]
+    public async Task InsertStampsTheExtraRolesOfTheHostsStampingOptions()
+    {
+        var f = new GatewayFixture(stamping: new AclStampingOptions
+        {
+            ExtrasProvider = (_, _) => new AclStampExtras { ExtraRolesAllowedToRead = new[] { "auditor" } },
+        });
+        await f.GrantAsync();
+
+        await f.Gateway.ExecuteAuthorizedAsync(new InsertOneOperation<SalesOrder>(Orders, new SalesOrder { Id = "n1", Title = "new" }));
+
+        Assert.Equal(new[] { "auditor", GatewayFixture.Role }, (await Stored(f, "n1")).RolesAllowedToRead!.Order());
     }
 
     [Fact]

@@ -71,7 +71,8 @@ public sealed class GatewayFixture
 
     public const string EmptyCapabilities = """{ "manifestVersion": 1, "capabilities": [], "controlGrants": [] }""";
 
-    public GatewayFixture(string? capabilityManifestJson = null, string? resourceManifestJson = null)
+    public GatewayFixture(string? capabilityManifestJson = null, string? resourceManifestJson = null,
+        AclStampingOptions? stamping = null)
     {
         Tenant = "t" + Guid.NewGuid().ToString("N")[..12];
         Actors.Actor = new ActorContext("u1", Tenant, new[] { Role });
@@ -79,7 +80,7 @@ public sealed class GatewayFixture
         var capabilities = CapabilityManifest.Parse(capabilityManifestJson ?? EmptyCapabilities,
             new CapabilityManifestOptions { Resources = Resources });
         Runtime = new DataAccessRuntime(Client, DatabaseName, Resources, capabilities, Actors, AclSettings,
-            audit: Audit);
+            audit: Audit, stamping: stamping);
     }
 
     public string Tenant { get; }
