@@ -70,8 +70,8 @@ namespace ObvaRen.Data.Authorization.Gateway
                 set[element.Name] = element.Value;
             }
 
-            // This happens when every field was _id, null, discarded, soft-delete or protected. An update made
-            // only of trusted stamps is refused.
+            // This happens when every field was _id, null, discarded, soft-delete or protected. An
+            // update made only of trusted stamps is refused.
             if (set.ElementCount == 0)
             {
                 throw AnalysisDeny.Invalid(
