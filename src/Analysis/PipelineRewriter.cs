@@ -212,6 +212,14 @@ public sealed class PipelineRewriter
                 // A root touch is skipped when the scope's shape is narrowed.
                 if (scope.Narrowed) continue;
             }
+            else if (scope.Joined.FirstOrDefault(j => j.Alias.IsAncestorOf(touch.Path)) is { Target: not null } joined)
+            {
+                // Below an unnarrowed join the documents still hold every target field, so the
+                // path under the alias is checked against the target.
+                var inner = FieldPath.Parse(touch.Path.Value.Substring(joined.Alias.Value.Length + 1));
+                denials.AddRange(CheckTouch(joined.Target, new FieldTouch(inner, touch.Action, touch.Scope, touch.Source), false, null));
+                continue;
+            }
             else if (scope.IsComputed(touch.Path)
                      || scope.Computed.Count > 0 && !schema.TryResolve(touch.Path, out _)
                      && scope.Computed.Any(c => touch.Path.IsAncestorOf(c)))
@@ -220,12 +228,19 @@ public sealed class PipelineRewriter
                 continue;
             }
 
+            // An unnarrowed source keeps its own copy of a field it maps, so a union member
+            // cannot stand in for it there.
             var touchDenials = CheckTouch(scope.Resource, touch, scope.Narrowed, scope);
-            if (touchDenials.Count > 0 && scope.Alternates.Any(
-                    a => CheckTouch(a, touch, scope.Narrowed, null).Count == 0))
+            if (touchDenials.Count > 0 && (scope.Narrowed || !schema.TryResolve(touch.Path, out _))
+                && scope.Alternates.Any(a => CheckTouch(a, touch, scope.Narrowed, null).Count == 0))
             {
-                continue;   // allowed on one of the result type's union members
+                touchDenials.Clear();   // allowed on one of the result type's union members
             }
+
+            // Likewise every unnarrowed union member that maps the path must allow it.
+            if (!scope.Narrowed)
+                foreach (var a in scope.Alternates.Where(a => a.Schema.TryResolve(touch.Path, out _)))
+                    touchDenials.AddRange(CheckTouch(a, touch, false, null));
 
             denials.AddRange(touchDenials);
         }
@@ -715,7 +730,11 @@ public sealed class PipelineRewriter
         lookup["as"] = aliasValue.AsString;
 
         if (!scope.Derived)
+        {
             scope.Computed.Add(AnalysisDeny.ParsePath(aliasValue.AsString, "$lookup"));
+            if (!_options.RestrictToReadableFields)
+                scope.Joined.Add((AnalysisDeny.ParsePath(aliasValue.AsString, "$lookup"), target));
+        }
 
         return new BsonDocument("$lookup", lookup);
     }
@@ -856,7 +875,11 @@ public sealed class PipelineRewriter
 
         var asName = spec["as"].AsString;
         if (!scope.Derived)
+        {
             scope.Computed.Add(AnalysisDeny.ParsePath(asName, "$graphLookup"));
+            if (!_options.RestrictToReadableFields)
+                scope.Joined.Add((AnalysisDeny.ParsePath(asName, "$graphLookup"), target));
+        }
 
         yield return new BsonDocument("$graphLookup", rewritten);
 
@@ -886,6 +909,9 @@ public sealed class PipelineRewriter
         /// <summary>The result may acquire a $unionWith target's fields.</summary>
         public List<ResolvedResource> Alternates = new();
 
+        /// <summary>Unnarrowed $lookup/$graphLookup aliases and the targets whose documents they hold.</summary>
+        public List<(FieldPath Alias, ResolvedResource Target)> Joined = new();
+
         /// <summary>
         /// The schema no longer describes the stage's output shape (after $project, $group, ...):
         /// references are not checked against it.
@@ -902,6 +928,7 @@ public sealed class PipelineRewriter
             Narrowed = Narrowed,
             Computed = new(Computed),
             Alternates = new(Alternates),
+            Joined = new(Joined),
         };
 
         /// <summary>Whether <paramref name="p"/> was written by an earlier stage, at or below any

@@ -373,6 +373,21 @@ public class ManifestAclPipelineTests
             new PipelineRewriter(new Resolver(Invoices, Customers)).Rewrite(Invoices, Stages(pipeline))).Code);
     }
 
+    /// <summary>Without narrowing every joined or unioned source still holds its own fields.</summary>
+    [Theory]
+    [InlineData("[{ $unionWith: 'archive' }, { $match: { Secret: 'x' } }]", DenyCode.FieldNotPermitted)]
+    [InlineData("[{ $unionWith: 'archive' }, { $group: { _id: '$Amount' } }]", DenyCode.FieldNotPermitted)]
+    [InlineData("[{ $lookup: { from: 'customers', localField: 'CustomerId', foreignField: '_id', as: 'c' } }, { $match: { 'c.Email': 'x' } }]", DenyCode.FieldNotPermitted)]
+    [InlineData("[{ $lookup: { from: 'customers', localField: 'CustomerId', foreignField: '_id', as: 'c' } }, { $unionWith: 'customers' }, { $match: { Name: 'x', 'c.Name': 'n' } }]", DenyCode.None)]
+    public void Rewrite_Unnarrowed_ChecksAFieldOnEverySourceThatHoldsIt(string pipeline, DenyCode code)
+    {
+        var archive = Resource<Invoice>("archive", true, "Name", "Secret");
+        var rewrite = () => new PipelineRewriter(new Resolver(Invoices, Customers, archive),
+            new PipelineRewriterOptions { RestrictToReadableFields = false }).Rewrite(Invoices, Stages(pipeline));
+        if (code == DenyCode.None) rewrite();
+        else Assert.Equal(code, Assert.Throws<DataAccessDeniedException>(rewrite).Code);
+    }
+
     [Fact]
     public void Rewrite_Lookup_ResolvesTargetWithItsOwnAclAndNarrowing()
     {
