@@ -45,13 +45,16 @@ namespace ObvaRen.Data.Authorization.Analysis
 
         /// <summary>
         /// The id is always written explicitly, because MongoDB includes it by default and an
-        /// inclusion projection would otherwise leak it when the caller asked to drop it.
+        /// inclusion projection would otherwise leak it when the caller asked to drop it. With no
+        /// leaf a lone id exclusion would be an exclusion projection returning every field, so the
+        /// id is then removed by an expression, which keeps the projection an inclusion.
         /// </summary>
         public static BsonDocument InclusionProjection(IEnumerable<FieldPath> leaves, bool includeId)
         {
             var document = new BsonDocument();
             if (includeId) document["_id"] = 1; else document["_id"] = 0;
             foreach (var leaf in leaves) document[leaf.Value] = 1;
+            if (!includeId && document.ElementCount == 1) document["_id"] = "$$REMOVE";
 
             return document;
         }

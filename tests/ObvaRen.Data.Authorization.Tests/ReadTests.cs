@@ -109,6 +109,11 @@ public class ReadTests
         var one = await f.Gateway.ExecuteAuthorizedAsync(new FindOneBsonOperation("orders", new BsonDocument("Title", "b")));
         Assert.Equal(20, one!["Amount"].AsInt32);
         Assert.Null(await f.Gateway.ExecuteAuthorizedAsync(new FindOneBsonOperation("orders", new BsonDocument("Title", "x"))));
+
+        // With no readable field left, turning the id off must not become an exclusion returning every field.
+        var none = await SeededAsync(GatewayFixture.AllFields);
+        Assert.All(await none.Gateway.ExecuteAuthorizedAsync(new FindBsonOperation("orders", new BsonDocument(),
+            new FindShape { Projection = new BsonDocument("_id", 0) })), r => Assert.Equal(0, r.ElementCount));
     }
 
     [Fact]
