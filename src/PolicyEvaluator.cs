@@ -272,9 +272,9 @@ namespace ObvaRen.Data.Authorization
             var whole = true;
             // The container's own result is checked too, so a false or a protected flag on the
             // container or its ancestors is reported at the container path as well as on its
-            // leaves.
+            // leaves. Like the root, the container needs no true of its own: its leaves decide.
             DenyCode containerCode = EvaluateNode(node, schema, view);   // ancestors / policy / read rules
-            if (containerCode != DenyCode.None) { whole = false; denied[node.Path] = containerCode; }
+            if (containerCode != DenyCode.None && containerCode != DenyCode.NoApplicablePolicy) { whole = false; denied[node.Path] = containerCode; }
 
             foreach (FieldNode leaf in leaves)
             {

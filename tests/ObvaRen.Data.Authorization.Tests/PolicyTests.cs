@@ -158,6 +158,11 @@ public class PolicyTests
         Assert.Equal(DenyCode.ProtectedMetadata, ex.Code);
         Assert.Equal("Lines.Sku Name TenantId",
             string.Join(" ", Evaluator.GrantedLeafPaths(snap, Actor("editor"), Orders, OrderSchema, DataAction.Read)));
+
+        // Exact grants on every leaf cover a container that has no rule of its own, as they cover the root.
+        var leaves = Snap(null, Rule("editor", read: true), Rule("editor", read: true, field: "Ship.City"),
+            Rule("editor", read: true, field: "Ship.Street"));
+        Assert.Equal("Ship", Allowed(Evaluator.AuthorizeFields(leaves, Actor("editor"), Orders, OrderSchema, DataAction.Read, Paths("Ship"))));
     }
 
     [Fact]
