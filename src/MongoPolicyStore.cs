@@ -177,9 +177,9 @@ public sealed class MongoPolicyStore : IPolicyAdminStore, IPolicySnapshotLoader,
         var id = FieldNoteDocumentId(note.TenantId, note.EntityKey, note.FieldPath);
         var doc = new BsonDocument
         {
-            { "_id", id }, { "TenantId", note.TenantId }, { "EntityKey", note.EntityKey }, { "FieldPath", note.FieldPath },
+            { "_id", id }, { "TenantId", note.TenantId }, { "EntityKey", note.EntityKey }, { "FieldPath", note.FieldPath ?? string.Empty },
             { "Note", note.Note ?? string.Empty }, { "Revision", expectedRevision + 1 },
-            { "ChangedBy", note.ChangedBy }, { "ChangedByName", note.ChangedByName ?? (BsonValue)BsonNull.Value }, { "ChangedAtUtc", note.ChangedAtUtc },
+            { "ChangedBy", note.ChangedBy }, { "ChangedByName", note.ChangedByName ?? (BsonValue)BsonNull.Value }, { "ChangedAtUtc", ToBsonDate(note.ChangedAtUtc) },
         };
         // Revision 0 means "must not exist yet" — any other value must match the stored one.
         var filter = new BsonDocument("_id", id);

@@ -283,12 +283,16 @@ namespace ObvaRen.Data.Authorization.Analysis
                     var result = session == null
                         ? await collection.BulkWriteAsync(models, options, cancellationToken).ConfigureAwait(false)
                         : await collection.BulkWriteAsync(session, models, options, cancellationToken).ConfigureAwait(false);
-                    matched += result.MatchedCount; modified += result.ModifiedCount;
-                    deleted += result.DeletedCount; inserted += result.InsertedCount;
-                    upserted += result.Upserts.Count;
+                    // An unacknowledged write has no counts; it was sent, so it counts as executed.
+                    if (result.IsAcknowledged)
+                    {
+                        matched += result.MatchedCount; modified += result.ModifiedCount;
+                        deleted += result.DeletedCount; inserted += result.InsertedCount;
+                        upserted += result.Upserts.Count;
+                    }
                     // An item that matched, deleted, inserted or upserted nothing
                     // did not take effect.
-                    bool executed = result.MatchedCount + result.DeletedCount
+                    bool executed = !result.IsAcknowledged || result.MatchedCount + result.DeletedCount
                         + result.InsertedCount + result.Upserts.Count > 0;
                     outcomes.Add(new BulkItemOutcome(item.Index,
                         executed ? BulkOutcome.Executed : BulkOutcome.NoMatch, DenyCode.None));

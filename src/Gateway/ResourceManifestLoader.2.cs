@@ -531,9 +531,9 @@ public static class ResourceManifestLoader
             }
             // The resolved type must be a concrete, closed class. Value types, interfaces, strings
             // and BSON value wrappers cannot serve as a document entity.
-            if (!type.IsClass || type.IsGenericTypeDefinition || type.IsArray || type == typeof(object) || type == typeof(string) || typeof(BsonValue).IsAssignableFrom(type))
+            if (!type.IsClass || type.IsAbstract || type.IsGenericTypeDefinition || type.IsArray || type == typeof(object) || type == typeof(string) || typeof(BsonValue).IsAssignableFrom(type))
             {
-                unresolved.Add(new UnresolvedClrType(r.EntityKey, r.ClrType!, $"'{type.FullName}' is not a usable entity class (object, string, BsonValue, array or open generic)"));
+                unresolved.Add(new UnresolvedClrType(r.EntityKey, r.ClrType!, $"'{type.FullName}' is not a usable entity class (object, string, BsonValue, array, abstract or open generic)"));
                 continue;
             }
             // The resolved type must carry exactly the full name the manifest declared (assembly part ignored).

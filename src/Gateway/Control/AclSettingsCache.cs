@@ -41,7 +41,7 @@ internal sealed class AclSettingsCache
     /// one load task — never more than one query — and every caller is bounded by the caller's own <paramref name="ct"/>.
     /// </summary>
     public async Task<AclPermissionSettings> GetAsync(string tenantId, string entityName, CancellationToken ct) =>
-        await WaitAsync(GetOrStart((tenantId, entityName)).Load, ct).ConfigureAwait(false);
+        Copy(await WaitAsync(GetOrStart((tenantId, entityName)).Load, ct).ConfigureAwait(false));
 
     /// <summary>Clears matching entries; no arguments clears everything. The next <see cref="GetAsync"/> reloads.</summary>
     public void Invalidate(string? tenantId = null, string? entityName = null)
@@ -166,7 +166,7 @@ internal sealed class AclSettingsCache
             throw new TimeoutException($"Loading the entity default permission settings of '{entityName}' timed out after {_loadTimeout}.");
         }
 
-        // The copy is made once per load and is shared by every caller of the entry.
+        // The cached copy is kept apart from the source's object; each caller gets its own copy of it.
         return Copy(await load.ConfigureAwait(false));
     }
 
