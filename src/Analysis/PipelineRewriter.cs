@@ -731,9 +731,10 @@ public sealed class PipelineRewriter
 
         if (!scope.Derived)
         {
-            scope.Computed.Add(AnalysisDeny.ParsePath(aliasValue.AsString, "$lookup"));
+            var alias = AnalysisDeny.ParsePath(aliasValue.AsString, "$lookup");
+            scope.Computed.Add(alias);
             if (!_options.RestrictToReadableFields)
-                scope.Joined.Add((AnalysisDeny.ParsePath(aliasValue.AsString, "$lookup"), target));
+                scope.Joined.Add((alias, target));
         }
 
         return new BsonDocument("$lookup", lookup);
@@ -876,9 +877,10 @@ public sealed class PipelineRewriter
         var asName = spec["as"].AsString;
         if (!scope.Derived)
         {
-            scope.Computed.Add(AnalysisDeny.ParsePath(asName, "$graphLookup"));
+            var alias = AnalysisDeny.ParsePath(asName, "$graphLookup");
+            scope.Computed.Add(alias);
             if (!_options.RestrictToReadableFields)
-                scope.Joined.Add((AnalysisDeny.ParsePath(asName, "$graphLookup"), target));
+                scope.Joined.Add((alias, target));
         }
 
         yield return new BsonDocument("$graphLookup", rewritten);
